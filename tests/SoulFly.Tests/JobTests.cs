@@ -126,7 +126,7 @@ namespace SoulFly.Tests
             Assert.Equal(Vector3.zero, MainCamera.localPosition);
             Assert.Equal(30f, MainCamera.eulerAngles.y, 3);
             Assert.Contains("退出灵魂出窍。", Log);
-            Step(Enumerable.Repeat("move=0,1", (int)(0.25f / Program.FrameTime)).ToArray());
+            Step(Enumerable.Repeat("move=0,1", (int)Math.Round(0.25 / Program.FrameTime)).ToArray());
             Assert.True(PlayerController.instance.transform.position.z > 0f);
         }
 
