@@ -234,7 +234,7 @@ namespace SoulFly
             {
                 return;
             }
-            Transform parent = cameraParent != null ? cameraParent : (aimTransform != null ? aimTransform : null);
+            Transform parent = cameraParent != null ? cameraParent : aimTransform;
             if (parent == null)
             {
                 return;
